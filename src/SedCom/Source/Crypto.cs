@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+
+namespace clSedApi
+{
+	/// <summary>
+	/// Crypto routines.
+	/// </summary>
+	[ComVisible(false)]
+	class Crypto
+	{
+		private byte[] SALT = new byte[32];
+
+		public string Encrypt(string key, string plainText)
+		{
+			Rfc2898DeriveBytes k1 = new Rfc2898DeriveBytes(key, SALT);
+
+			byte[] saltBytes = k1.Salt;
+			byte[] keyBytes = k1.GetBytes(256 / 8);
+			byte[] ivBytes = k1.GetBytes(128 / 8);
+
+			using (AesCryptoServiceProvider symmetricKey = new AesCryptoServiceProvider())
+			{
+				symmetricKey.KeySize = 256;
+
+				using (ICryptoTransform encryptor = symmetricKey.CreateEncryptor(keyBytes, ivBytes))
+				{
+					MemoryStream memoryStream = null;
+					CryptoStream cryptoStream = null;
+
+					return WriteMemoryStream(plainText, ref saltBytes, encryptor, ref memoryStream, ref cryptoStream);
+				}
+			}
+		}
+
+		public string Decrypt(string key, string data)
+		{
+			Rfc2898DeriveBytes k2 = new Rfc2898DeriveBytes(key, SALT);
+
+			byte[] saltBytes = k2.Salt;
+			byte[] keyBytes = k2.GetBytes(256 / 8);
+			byte[] ivBytes = k2.GetBytes(128 / 8);
+
+			using (AesCryptoServiceProvider symmetricKey = new AesCryptoServiceProvider())
+			{
+				symmetricKey.KeySize = 256;
+
+				using (ICryptoTransform decryptor = symmetricKey.CreateDecryptor(keyBytes, ivBytes))
+				{
+					MemoryStream memoryStream = null;
+					CryptoStream cryptoStream = null;
+					StreamReader streamReader = null;
+
+					try
+					{
+						memoryStream = new MemoryStream(Convert.FromBase64String(data));
+						cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read);
+						streamReader = new StreamReader(cryptoStream);
+						return streamReader.ReadToEnd();
+					}
+					finally
+					{
+						if (memoryStream != null)
+						{
+							memoryStream.Dispose();
+							memoryStream = null;
+						}
+					}
+				}
+			}
+		}
+
+		private string WriteMemoryStream(string plainText, ref byte[] saltBytes, ICryptoTransform encryptor, ref MemoryStream memoryStream, ref CryptoStream cryptoStream)
+		{
+			try
+			{
+				memoryStream = new MemoryStream();
+				try
+				{
+					cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write);
+
+					using (StreamWriter streamWriter = new StreamWriter(cryptoStream))
+					{
+						streamWriter.Write(plainText);
+					}
+				}
+				finally
+				{
+					if (cryptoStream != null)
+					{
+						cryptoStream.Dispose();
+					}
+				}
+
+				byte[] cipherTextBytes = memoryStream.ToArray();
+
+				return Convert.ToBase64String(cipherTextBytes);
+			}
+			finally
+			{
+				if (memoryStream != null)
+					memoryStream.Dispose();
+			}
+		}
+	}
+}
