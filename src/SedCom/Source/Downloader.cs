@@ -62,7 +62,7 @@ namespace clSedApi
 				}
 
 				_httpDownloader.CachePolicy = new RequestCachePolicy(RequestCacheLevel.Reload);
-				_httpDownloader.DownloadFile("https://www.northwindexchange.example/install/northwindexchangedesktopbootstrapper.zip", zip);
+				_httpDownloader.DownloadFile(Environment.GetEnvironmentVariable("NORTHWIND_BOOTSTRAPPER_URL") ?? "https://www.northwindexchange.example/install/northwindexchangedesktopbootstrapper.zip", zip);
 
 			}
 
