@@ -81,7 +81,7 @@ static intptr_t find_prop(FILE *f, const char *name)
 static intptr_t write_props(intptr_t hwnd, const char *name, int data, int add)
 {
 	char path[4200], tmp[4300], line[4096];
-	long owner = (long)getpid();
+	long owner;
 	long long value;
 	int at;
 	intptr_t old = 0;
@@ -89,6 +89,8 @@ static intptr_t write_props(intptr_t hwnd, const char *name, int data, int add)
 	snprintf(tmp, sizeof tmp, "%s.%ld", path, (long)getpid());
 	FILE *in = open_window(path, &owner);
 	FILE *out = fopen(tmp, "w");
+	if (!in)
+		owner = (long)getpid();
 	if (!out)
 	{
 		if (in)
