@@ -62,19 +62,12 @@ static FILE *open_window(const char *path, long *owner)
 	return f;
 }
 
-/* Reads the value of name from an open window file; 0 when the window has no such property. */
-static intptr_t find_prop(FILE *f, const char *name)
+/* Strips the newline from a "value name" line; whether it holds name, with its value. */
+static int is_prop(char *line, const char *name, long long *value)
 {
-	char line[4096];
-	long long value;
 	int at;
-	while (fgets(line, sizeof line, f))
-	{
-		line[strcspn(line, "\n")] = 0;
-		if (sscanf(line, "%lld %n", &value, &at) == 1 && strcmp(line + at, name) == 0)
-			return (intptr_t)value;
-	}
-	return 0;
+	line[strcspn(line, "\n")] = 0;
+	return sscanf(line, "%lld %n", value, &at) == 1 && strcmp(line + at, name) == 0;
 }
 
 /* Rewrites the window's properties without name, then with name = data when add is set. */
@@ -83,7 +76,6 @@ static intptr_t write_props(intptr_t hwnd, const char *name, int data, int add)
 	char path[4200], tmp[4300], line[4096];
 	long owner;
 	long long value;
-	int at;
 	intptr_t old = 0;
 	window_path(path, sizeof path, hwnd);
 	snprintf(tmp, sizeof tmp, "%s.%ld", path, (long)getpid());
@@ -100,8 +92,7 @@ static intptr_t write_props(intptr_t hwnd, const char *name, int data, int add)
 	fprintf(out, "%ld\n", owner);
 	while (in && fgets(line, sizeof line, in))
 	{
-		line[strcspn(line, "\n")] = 0;
-		if (sscanf(line, "%lld %n", &value, &at) == 1 && strcmp(line + at, name) == 0)
+		if (is_prop(line, name, &value))
 			old = (intptr_t)value;
 		else if (*line)
 			fprintf(out, "%s\n", line);
@@ -128,16 +119,17 @@ intptr_t RemoveProp(intptr_t hwnd, const char *lpString)
 
 intptr_t GetProp(intptr_t hwnd, const char *lpString)
 {
-	char path[4200];
+	char path[4200], line[4096];
 	long owner;
-	intptr_t value;
+	long long value = 0;
 	window_path(path, sizeof path, hwnd);
 	FILE *f = open_window(path, &owner);
 	if (!f)
 		return 0;
-	value = find_prop(f, lpString);
+	while (fgets(line, sizeof line, f) && !is_prop(line, lpString, &value))
+		value = 0;
 	fclose(f);
-	return value;
+	return (intptr_t)value;
 }
 
 int EnumWindows(EnumWindowsProc callback, int lParam)
