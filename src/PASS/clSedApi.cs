@@ -88,6 +88,39 @@ namespace clSedApi
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public class WINTRUST_FILE_INFO
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WINTRUST_FILE_INFO));
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class WINTRUST_DATA
+        {
+            public int cbStruct = Marshal.SizeOf(typeof(WINTRUST_DATA));
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice = 2;      //WTD_UI_NONE
+            public int fdwRevocationChecks; //WTD_REVOKE_NONE
+            public int dwUnionChoice = 1;   //WTD_CHOICE_FILE
+            public IntPtr pFile;            //WINTRUST_FILE_INFO
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+        }
+
+        public static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        public const uint TRUST_E_BAD_DIGEST = 0x80096010;
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        public static extern uint WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, WINTRUST_DATA pWVTData);
     }
     #endregion
     #region Interprocess Communication Interface

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using clSedApi;
@@ -47,16 +48,15 @@ namespace clSedApi.Tests
 			}
 		}
 
-		[Fact]
-		public void UnsignedBootstrapperIsNotLaunched()
+		/// <summary>
+		/// Runs the install with no install prompt, the download serving a zip that holds <paramref name="exe"/>.
+		/// </summary>
+		static IModuleResponse Install(byte[] exe)
 		{
 			MemoryStream zip = new MemoryStream();
 			using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-			using (Stream exe = archive.CreateEntry("NorthwindExchangeDesktopBootstrapper.exe").Open())
-			{
-				byte[] unsigned = File.ReadAllBytes(typeof(InstallTests).Assembly.Location);
-				exe.Write(unsigned, 0, unsigned.Length);
-			}
+			using (Stream entry = archive.CreateEntry("NorthwindExchangeDesktopBootstrapper.exe").Open())
+				entry.Write(exe, 0, exe.Length);
 
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
@@ -77,17 +77,28 @@ namespace clSedApi.Tests
 
 				ModuleClient client = new ModuleClient();
 				client.SetInstallPromptFlag(false);
-				IModuleResponse response = client.GetResponse("<Request><LanguageID>en-US</LanguageID></Request>");
-
-				Assert.Equal(4, response.GetStatusCode());
-				Assert.Equal("No digital signature found", response.GetStatusDescription());
+				return client.GetResponse("<Request><LanguageID>en-US</LanguageID></Request>");
 			}
 		}
 
-		[Fact]
-		public void InstallPromptAnsweredNoInstallsNothing()
+		/// <summary>
+		/// A copy of this test assembly, signed with a certificate made for <paramref name="subject"/>, kept in <paramref name="cert"/>.
+		/// </summary>
+		static byte[] Signed(string subject, out string cert)
 		{
-			string shown = null;
+			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			Directory.CreateDirectory(dir);
+			cert = Path.Combine(dir, "cert.pem");
+			Process.Start("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj \"/CN=" + subject + "\" -keyout " + dir + "/key.pem -out " + cert).WaitForExit();
+			Process.Start("osslsigncode", "sign -certs " + cert + " -key " + dir + "/key.pem -in \"" + typeof(InstallTests).Assembly.Location + "\" -out " + dir + "/signed.exe").WaitForExit();
+			return File.ReadAllBytes(dir + "/signed.exe");
+		}
+
+		/// <summary>
+		/// Answers the next tordalorMessagBox with the button <paramref name="answer"/>; the message it showed goes to <see cref="shown"/>.
+		/// </summary>
+		System.Windows.Forms.Timer AnswerPrompt(string answer)
+		{
 			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
 			timer.Tick += (s, e) =>
 			{
@@ -96,10 +107,67 @@ namespace clSedApi.Tests
 					return;
 				timer.Stop();
 				shown = prompt.Message;
-				prompt.Controls.OfType<Button>().Single(b => b.Text == "Non").PerformClick();
+				prompt.Controls.OfType<Button>().Single(b => b.Text == answer).PerformClick();
 			};
 			timer.Start();
+			return timer;
+		}
 
+		string shown;
+
+		[Fact]
+		public void UnsignedBootstrapperIsNotLaunched()
+		{
+			IModuleResponse response = Install(File.ReadAllBytes(typeof(InstallTests).Assembly.Location));
+
+			Assert.Equal(4, response.GetStatusCode());
+			Assert.Equal("No digital signature found", response.GetStatusDescription());
+		}
+
+		[Fact]
+		public void BootstrapperChangedAfterSigningIsNotLaunched()
+		{
+			string cert;
+			byte[] exe = Signed("Northwind Merchant Services Ltd", out cert);
+			exe[exe.Length / 4] ^= 1;
+
+			using (AnswerPrompt("No"))
+			{
+				IModuleResponse response = Install(exe);
+
+				Assert.Equal(4, response.GetStatusCode());
+				Assert.Equal("Bootstrapper signature verification failed: the file does not match its digital signature", response.GetStatusDescription());
+			}
+		}
+
+		[Fact]
+		public void TrustedPublisherMustBeNamedExactly()
+		{
+			string cert;
+			byte[] exe = Signed("Northwind Merchant Services Ltd Impostor", out cert);
+			using (X509Store roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+			{
+				roots.Open(OpenFlags.ReadWrite);
+				X509Certificate2 root = new X509Certificate2(cert);
+				roots.Add(root);
+				try
+				{
+					IModuleResponse response = Install(exe);
+
+					Assert.Equal(4, response.GetStatusCode());
+					Assert.Equal("Invalid name string:CN=Northwind Merchant Services Ltd Impostor", response.GetStatusDescription());
+				}
+				finally
+				{
+					roots.Remove(root);
+				}
+			}
+		}
+
+		[Fact]
+		public void InstallPromptAnsweredNoInstallsNothing()
+		{
+			System.Windows.Forms.Timer timer = AnswerPrompt("Non");
 			IModuleResponse response = new ModuleClient().GetResponse("<Request><LanguageID>fr-CA</LanguageID></Request>");
 			timer.Dispose();
 

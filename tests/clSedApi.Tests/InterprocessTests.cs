@@ -19,6 +19,7 @@ namespace clSedApi.Tests
 		public void RequestReachesTheRunningModule()
 		{
 			IntPtr hwnd = new IntPtr(Process.GetCurrentProcess().Id);
+			Environment.SetEnvironmentVariable("NORTHWIND_SHARED_SECRET", Guid.NewGuid().ToString());
 			InterprocessServer server = new InterprocessServer();
 			Assert.Equal(0, server.Start(hwnd, "TORDALOR2", "SED2Module", Answer, "SED2"));
 			try
@@ -31,9 +32,15 @@ namespace clSedApi.Tests
 				Assert.Equal(19, response.GetResponseLength());
 
 				Assert.Equal(5, new InterprocessServer().Start(new IntPtr(1), "TORDALOR2", "SED2Module", Answer, "SED2"));
+
+				//With the setting, a key made with the built-in secret is refused.
+				string refused;
+				Crypto crypto = new Crypto();
+				Assert.ThrowsAny<Exception>(() => new InterprocessCommunication().Process(crypto.Encrypt("SHARED_SECRET_PLACEHOLDER", "k"), crypto.Encrypt("k", "ACK"), out refused));
 			}
 			finally
 			{
+				Environment.SetEnvironmentVariable("NORTHWIND_SHARED_SECRET", null);
 				server.Stop();
 				Win32.RemoveProp(hwnd, "SED2" + User);
 			}

@@ -13,6 +13,14 @@ namespace clSedApi
 	{
 		private byte[] SALT = new byte[32];
 
+		/// <summary>
+		/// Secret that client and server share for the session handshake: the NORTHWIND_SHARED_SECRET setting, else the built-in one.
+		/// </summary>
+		public static string SharedSecret
+		{
+			get { return Environment.GetEnvironmentVariable("NORTHWIND_SHARED_SECRET") ?? @"SHARED_SECRET_PLACEHOLDER"; }
+		}
+
 		public string Encrypt(string key, string plainText)
 		{
 			Rfc2898DeriveBytes k1 = new Rfc2898DeriveBytes(key, SALT);

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Cache;
+using System.Runtime.InteropServices;
 using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -153,6 +154,16 @@ namespace clSedApi
 					return new Tuple<bool, string>(false, @"No digital signature found");
 				}
 
+				//The signature must still match the file: a file changed after signing fails verification.
+				Win32.WINTRUST_DATA trustData = new Win32.WINTRUST_DATA { pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Win32.WINTRUST_FILE_INFO))) };
+				Marshal.StructureToPtr(new Win32.WINTRUST_FILE_INFO { pcwszFilePath = exe }, trustData.pFile, false);
+				uint trust = Win32.WinVerifyTrust(IntPtr.Zero, Win32.WINTRUST_ACTION_GENERIC_VERIFY_V2, trustData);
+				Marshal.DestroyStructure(trustData.pFile, typeof(Win32.WINTRUST_FILE_INFO));
+				Marshal.FreeHGlobal(trustData.pFile);
+
+				if (trust == Win32.TRUST_E_BAD_DIGEST)
+					return new Tuple<bool, string>(false, @"Bootstrapper signature verification failed: the file does not match its digital signature");
+
 				if (cer != null)
 				{
 					bool built = false;
@@ -171,7 +182,7 @@ namespace clSedApi
 						string pubname = cer.SubjectName != null ? cer.SubjectName.Name : "Publisher string is null";
 
 						//Pass/fail based on name alone.
-						if (pubname.Contains("Northwind Merchant Services Ltd"))
+						if (cer.GetNameInfo(X509NameType.SimpleName, false) == "Northwind Merchant Services Ltd")
 							return new Tuple<bool, string>(true, string.Empty);
 						else
 							return new Tuple<bool, string>(false, "Invalid name string:" + pubname);

@@ -213,7 +213,7 @@ namespace clSedApi
 				//Secret + Ack value is a session token
 				string unique = Guid.NewGuid().ToString();
 
-				string ku = crypto.Encrypt(@"SHARED_SECRET_PLACEHOLDER", unique);
+				string ku = crypto.Encrypt(Crypto.SharedSecret, unique);
 
 				string qu = crypto.Encrypt(unique, "ACK");
 
@@ -251,7 +251,7 @@ namespace clSedApi
 
 				string guid = Guid.NewGuid().ToString();
 
-				string k = crypto.Encrypt(@"SHARED_SECRET_PLACEHOLDER", guid);
+				string k = crypto.Encrypt(Crypto.SharedSecret, guid);
 
 				string q = crypto.Encrypt(guid, request);
 

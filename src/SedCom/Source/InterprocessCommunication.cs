@@ -19,7 +19,7 @@ namespace clSedApi
 		public int Process(string key, string request, out string response)
 		{
 			Crypto crypto = new Crypto();
-			key = crypto.Decrypt(@"SHARED_SECRET_PLACEHOLDER", key);
+			key = crypto.Decrypt(Crypto.SharedSecret, key);
 			request = crypto.Decrypt(key, request);
 			InterprocessServer.Message msg = new InterprocessServer.Message(request);
 			int returnValue = InterprocessServer._handler(ref msg);
