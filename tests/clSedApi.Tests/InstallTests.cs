@@ -95,7 +95,7 @@ namespace clSedApi.Tests
 		}
 
 		/// <summary>
-		/// Answers the next tordalorMessagBox with the button <paramref name="answer"/>; the message it showed goes to <see cref="shown"/>.
+		/// Answers the next tordalorMessagBox with the button <paramref name="answer"/>, or closes it when null; the message it showed goes to <see cref="shown"/>.
 		/// </summary>
 		System.Windows.Forms.Timer AnswerPrompt(string answer)
 		{
@@ -107,7 +107,10 @@ namespace clSedApi.Tests
 					return;
 				timer.Stop();
 				shown = prompt.Message;
-				prompt.Controls.OfType<Button>().Single(b => b.Text == answer).PerformClick();
+				if (answer == null)
+					prompt.Close();
+				else
+					prompt.Controls.OfType<Button>().Single(b => b.Text == answer).PerformClick();
 			};
 			timer.Start();
 			return timer;
@@ -174,6 +177,9 @@ namespace clSedApi.Tests
 			Assert.Equal(4, response.GetStatusCode());
 			Assert.Equal("Northwind Exchange install was not run", response.GetStatusDescription());
 			Assert.StartsWith("L'installation de Northwind Exchange Desktop", shown);
+
+			using (AnswerPrompt(null))
+				Assert.Equal("Northwind Exchange install was not run", new ModuleClient().GetResponse("<Request/>").GetStatusDescription());
 		}
 
 		[Fact]

@@ -32,6 +32,16 @@ namespace clSedApi
 		}
 
 		/// <summary>
+		/// Closing the window without a button answers No
+		/// </summary>
+		protected override void OnFormClosing(FormClosingEventArgs e)
+		{
+			if (DialogResult != DialogResult.Yes)
+				DialogResult = DialogResult.No;
+			base.OnFormClosing(e);
+		}
+
+		/// <summary>
 		/// Text shown
 		/// </summary>
 		public string Message
