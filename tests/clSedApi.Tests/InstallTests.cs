@@ -82,16 +82,18 @@ namespace clSedApi.Tests
 		}
 
 		/// <summary>
-		/// A copy of this test assembly, signed with a certificate made for <paramref name="subject"/>, kept in <paramref name="cert"/>.
+		/// A copy of this test assembly, signed with a certificate made for <paramref name="subject"/>, returned in <paramref name="cert"/>.
 		/// </summary>
-		static byte[] Signed(string subject, out string cert)
+		static byte[] Signed(string subject, out X509Certificate2 cert)
 		{
 			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 			Directory.CreateDirectory(dir);
-			cert = Path.Combine(dir, "cert.pem");
-			Process.Start("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj \"/CN=" + subject + "\" -keyout " + dir + "/key.pem -out " + cert).WaitForExit();
-			Process.Start("osslsigncode", "sign -certs " + cert + " -key " + dir + "/key.pem -in \"" + typeof(InstallTests).Assembly.Location + "\" -out " + dir + "/signed.exe").WaitForExit();
-			return File.ReadAllBytes(dir + "/signed.exe");
+			Process.Start("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj \"/CN=" + subject + "\" -keyout " + dir + "/key.pem -out " + dir + "/cert.pem").WaitForExit();
+			Process.Start("osslsigncode", "sign -certs " + dir + "/cert.pem -key " + dir + "/key.pem -in \"" + typeof(InstallTests).Assembly.Location + "\" -out " + dir + "/signed.exe").WaitForExit();
+			cert = new X509Certificate2(dir + "/cert.pem");
+			byte[] signed = File.ReadAllBytes(dir + "/signed.exe");
+			Directory.Delete(dir, true);
+			return signed;
 		}
 
 		/// <summary>
@@ -130,7 +132,7 @@ namespace clSedApi.Tests
 		[Fact]
 		public void BootstrapperChangedAfterSigningIsNotLaunched()
 		{
-			string cert;
+			X509Certificate2 cert;
 			byte[] exe = Signed("Northwind Merchant Services Ltd", out cert);
 			exe[exe.Length / 4] ^= 1;
 
@@ -146,12 +148,11 @@ namespace clSedApi.Tests
 		[Fact]
 		public void TrustedPublisherMustBeNamedExactly()
 		{
-			string cert;
-			byte[] exe = Signed("Northwind Merchant Services Ltd Impostor", out cert);
+			X509Certificate2 root;
+			byte[] exe = Signed("Northwind Merchant Services Ltd Impostor", out root);
 			using (X509Store roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
 			{
 				roots.Open(OpenFlags.ReadWrite);
-				X509Certificate2 root = new X509Certificate2(cert);
 				roots.Add(root);
 				try
 				{
