@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' user32 window-property table: SetProp, GetProp, RemoveProp and
- * EnumWindows, in the signatures that Win32 in src/PASS/clSedApi.cs declares.
+ * EnumWindows, in the signatures that Win32 in src/clSedApi.cs declares.
  * The table is shared by every process of this machine: one file a window in
  * $TMPDIR/user32-window-props (else /tmp), named by the window handle, whose first line is
  * the pid of the process that owns the window and each further line "value name".
