@@ -23,7 +23,7 @@ namespace clSedApi
 		Localization _loc;
 		public Downloader(Localization loc)
 		{
-			dir = Path.GetTempPath() + @"bootstrapper" + System.IO.Path.DirectorySeparatorChar;
+			dir = Path.GetTempPath() + @"bootstrapper" + Path.DirectorySeparatorChar;
 			zip = dir + @"NorthwindExchangeDesktopBootstrapper.zip";
 			exe = dir + @"NorthwindExchangeDesktopBootstrapper.exe";
 			_loc = loc;
@@ -72,9 +72,9 @@ namespace clSedApi
 				// for creating a streamreader object and reading the response sent by the server in case of problem
 				if (e.Response != null)
 				{
-					System.IO.Stream s = e.Response.GetResponseStream();
-					System.IO.StreamReader r = new System.IO.StreamReader(s);
-					string receiveStream = r.ReadToEnd();
+					Stream s = e.Response.GetResponseStream();
+					StreamReader r = new StreamReader(s);
+					r.ReadToEnd();
 				}
 
 				// Handle web exceptions specifically here.

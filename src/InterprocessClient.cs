@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting;
-using System.Text;
 
 namespace clSedApi
 {
@@ -327,8 +326,6 @@ namespace clSedApi
 		private int WindowEnumProc(IntPtr hWnd, int lParam)
 		{
 			string pname = @"SED2" + Environment.UserDomainName + Environment.UserName;
-
-			StringBuilder title = new StringBuilder(255);
 
 			IntPtr val = Win32.GetProp(hWnd, pname);
 

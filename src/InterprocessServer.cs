@@ -5,7 +5,6 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Security.Principal;
-using System.Text;
 
 namespace clSedApi
 {
@@ -156,8 +155,6 @@ namespace clSedApi
 		{
 
 			string pname = _tag + Environment.UserDomainName + Environment.UserName;
-
-			StringBuilder title = new StringBuilder(255);
 
 			IntPtr val = Win32.GetProp(hWnd, pname);
 

@@ -36,7 +36,7 @@ namespace clSedApi
 			try
 			{
 
-				savedCulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
+				savedCulture = Thread.CurrentThread.CurrentUICulture;
 
 				string id = GetID(request);
 
@@ -73,7 +73,7 @@ namespace clSedApi
 
 			XElement xml = XElement.Parse(request);
 
-			string language = (string)xml.Descendants("LanguageID").Select(el => el).FirstOrDefault();
+			string language = (string)xml.Descendants("LanguageID").FirstOrDefault();
 
 			//Resource files for UI content require the pattern xx-YY where xx is the language and YY is the culture.
 			//The language id of a culture as reported by this request is a cultural variant. We just use the root or
