@@ -23,11 +23,11 @@ namespace clSedApi
 
 		public string Encrypt(string key, string plainText)
 		{
-			Rfc2898DeriveBytes k1 = new Rfc2898DeriveBytes(key, SALT);
+			Rfc2898DeriveBytes keyGenerator = new Rfc2898DeriveBytes(key, SALT);
 
-			byte[] saltBytes = k1.Salt;
-			byte[] keyBytes = k1.GetBytes(256 / 8);
-			byte[] ivBytes = k1.GetBytes(128 / 8);
+			byte[] saltBytes = keyGenerator.Salt;
+			byte[] keyBytes = keyGenerator.GetBytes(256 / 8);
+			byte[] ivBytes = keyGenerator.GetBytes(128 / 8);
 
 			using (AesCryptoServiceProvider symmetricKey = new AesCryptoServiceProvider())
 			{
@@ -45,11 +45,11 @@ namespace clSedApi
 
 		public string Decrypt(string key, string data)
 		{
-			Rfc2898DeriveBytes k2 = new Rfc2898DeriveBytes(key, SALT);
+			Rfc2898DeriveBytes keyGenerator = new Rfc2898DeriveBytes(key, SALT);
 
-			byte[] saltBytes = k2.Salt;
-			byte[] keyBytes = k2.GetBytes(256 / 8);
-			byte[] ivBytes = k2.GetBytes(128 / 8);
+			byte[] saltBytes = keyGenerator.Salt;
+			byte[] keyBytes = keyGenerator.GetBytes(256 / 8);
+			byte[] ivBytes = keyGenerator.GetBytes(128 / 8);
 
 			using (AesCryptoServiceProvider symmetricKey = new AesCryptoServiceProvider())
 			{
