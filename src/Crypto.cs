@@ -47,7 +47,6 @@ namespace clSedApi
 		{
 			Rfc2898DeriveBytes keyGenerator = new Rfc2898DeriveBytes(key, SALT);
 
-			byte[] saltBytes = keyGenerator.Salt;
 			byte[] keyBytes = keyGenerator.GetBytes(256 / 8);
 			byte[] ivBytes = keyGenerator.GetBytes(128 / 8);
 
