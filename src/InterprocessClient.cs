@@ -194,10 +194,10 @@ namespace clSedApi
 
 			try
 			{
-				string u = @"ipc://TORDALOR2";
-				u += Environment.UserDomainName + Environment.UserName;
-				u += @"/SED2Module";
-				sed = (IInterprocessCommunication)Activator.GetObject(typeof(IInterprocessCommunication), u);
+				string url = @"ipc://TORDALOR2";
+				url += Environment.UserDomainName + Environment.UserName;
+				url += @"/SED2Module";
+				sed = (IInterprocessCommunication)Activator.GetObject(typeof(IInterprocessCommunication), url);
 			}
 			catch (Exception e)
 			{
